@@ -13,7 +13,7 @@ namespace FlashUart
     /// Replies are handled either by the 10 ms poll timer or by WaitForMessageReply, which stops
     /// that timer while it polls so two parsers never run at once.
     /// </summary>
-    public class Sbf
+    public partial class Sbf
     {
         /// <summary>
         /// Every frame starts with an 8-byte header: sync (2), CRC (2), id (2), total frame length
@@ -166,7 +166,7 @@ namespace FlashUart
                 // Bytes from a previous session are dropped so Parse never joins old and new
                 // frames.
                 rxBuffer = new Byte[0];
-                serialPort.ReadExisting();
+                serialPort.DiscardInBuffer();
                 serialPortTimer.Enabled = true;
             }
         }

@@ -837,8 +837,8 @@ namespace FlashUart
                 string shortName = "";
                 if (inputFile.Length > 40)
                 {
-                    int firstIndex = inputFile.IndexOf('\\');
-                    int lastIndex = inputFile.LastIndexOf('\\');
+                    int firstIndex = inputFile.IndexOf(Path.DirectorySeparatorChar);
+                    int lastIndex = inputFile.LastIndexOf(Path.DirectorySeparatorChar);
                     shortName = inputFile.Substring(0, firstIndex + 1) + "...";
                     shortName += inputFile.Substring(lastIndex, inputFile.Length - lastIndex);
                 }

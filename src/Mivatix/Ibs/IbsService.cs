@@ -250,6 +250,7 @@ namespace Mivatix.Ibs
         AGCO = 102,
         BEELINE = 116,
         NAVTRONICS = 317,
+        ZENVERA = 1846,
     }
 
     /// <summary>
