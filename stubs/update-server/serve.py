@@ -2,7 +2,7 @@
 """Stand-in for the vendor's update server (stubs/, not part of the program).
 
 Answers every GET on 127.0.0.1 with software_versions.xml beside it (or --file). The program
-reaches it unchanged when started with http_proxy=http://127.0.0.1:PORT.
+reaches it unchanged when started with HTTP_PROXY=http://127.0.0.1:PORT.
 """
 import argparse
 import os
