@@ -31,7 +31,6 @@ namespace FlashUart.Tests
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
             });
             process.OutputDataReceived += (sender, e) => { lock (output) if (e.Data != null) output.Add(e.Data); };
             process.BeginOutputReadLine();
