@@ -46,7 +46,7 @@ namespace FlashUart
 
         private readonly SerialPort serialPort;
         private readonly Timer serialPortTimer;
-        private Boolean isParsing;
+        private Int32 isParsing;
         private Boolean isConnecting;
         private Boolean isDisconnecting;
         private Byte[] rxBuffer;
@@ -162,7 +162,7 @@ namespace FlashUart
 
             if (IsConnected)
             {
-                isParsing = false;
+                isParsing = 0;
                 // Bytes from a previous session are dropped so Parse never joins old and new
                 // frames.
                 rxBuffer = new Byte[0];
@@ -451,11 +451,10 @@ namespace FlashUart
         {
             if ((serialPort == null) || (!serialPort.IsOpen))
                 return;
-            if (isParsing)
+            if (System.Threading.Interlocked.Exchange(ref isParsing, 1) == 1)
             {
                 return;
             }
-            isParsing = true;
 
             try
             {
@@ -479,7 +478,7 @@ namespace FlashUart
             }
             finally
             {
-                isParsing = false;
+                isParsing = 0;
             }
         }
 
@@ -519,8 +518,6 @@ namespace FlashUart
                 serialPortTimer.Enabled = false;
                 flashDataFinished = true;
 
-                ReportStatus(true, "Flashing done.");
-
                 SendMessageCmd(SbfFlashCommands_e.SendHardResetH1);
                 // Busy-waits until the reset frame has gone out before the port is reopened.
                 while (serialPort.BytesToWrite > 0)
@@ -528,6 +525,8 @@ namespace FlashUart
                 }
                 PortConnect(Baudrate);
                 serialPortTimer.Enabled = true;
+
+                ReportStatus(true, "Flashing done.");
             }
         }
 
@@ -1035,6 +1034,7 @@ namespace FlashUart
                                 }
                                 else
                                 {
+                                    lastReceivedFlashId = SBFid_e.InvalidResponse;
                                     ReportStatus(false, "Invalid CRC received");
                                 }
                                 break;

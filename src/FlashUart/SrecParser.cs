@@ -140,7 +140,7 @@ namespace FlashUart
                             case RecordType.S1DataSequence2:
                                 {
                                     // The address width is only set by a data record and stays the
-                                    // same for the whole record. S0, S7, S8 and S9 leave
+                                    // same for the whole record. S0, S5, S7, S8 and S9 leave
                                     // bNeedsAddition false, so the width is not used for them.
                                     bytesPerAddress = 2;
                                 }
@@ -153,6 +153,12 @@ namespace FlashUart
                             case RecordType.S3DataSequence4:
                                 {
                                     bytesPerAddress = 4;
+                                }
+                                break;
+                            case RecordType.S5RecordCount2:
+                                {
+                                    // The record count carries no data.
+                                    bNeedsAddition = false;
                                 }
                                 break;
                             case RecordType.S7EndOfBlock4:
@@ -213,6 +219,12 @@ namespace FlashUart
                             }
                         }
                     }
+                }
+
+                // Without an end record the last block is still open and is closed here.
+                if (!flashDataList.Contains(currentData))
+                {
+                    flashDataList.Add(currentData);
                 }
             }
 

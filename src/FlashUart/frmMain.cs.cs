@@ -656,9 +656,9 @@ namespace FlashUart
             this.numSerialNumber.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             this.numSerialNumber.Location = new Point(153, 107);
             this.numSerialNumber.Maximum = new Decimal(new int[] {
-            2067791872,
-            -2124156763,
-            2710,
+            -1,
+            0,
+            0,
             0});
             this.numSerialNumber.Name = "numSerialNumber";
             this.numSerialNumber.Size = new Size(61, 20);
@@ -853,10 +853,10 @@ namespace FlashUart
                 long fileSize = info.Length;
                 lblFileSize.Text = String.Format("{0} bytes ({1:F1} kB)", fileSize, (fileSize / 1024f));
                 lblFileCreation.Text = info.CreationTime.ToString("d MMMM yyyy, HH:mm");
+                ecuTypeInFilename = ECU_TYPE.NON_SPECIFIC;
+                SetFormMode(formControlsModeType.FileSelected);
+                UpdateGuiSettings();
             }
-            ecuTypeInFilename = ECU_TYPE.NON_SPECIFIC;
-            SetFormMode(formControlsModeType.FileSelected);
-            UpdateGuiSettings();
         }
 
         private void btnChangeSize_Click(object sender, EventArgs e)
@@ -1076,13 +1076,13 @@ namespace FlashUart
         {
             try
             {
-                var wc = new WebClient();
-
-                Stream stream = wc.OpenRead("http://download.vendor.example/software_versions.xml");
-                StreamReader sr = new StreamReader(stream);
                 XmlDocument xml = new XmlDocument();
                 xml.XmlResolver = null;
-                xml.Load(sr);
+                using (var wc = new WebClient())
+                using (StreamReader sr = new StreamReader(wc.OpenRead("http://download.vendor.example/software_versions.xml")))
+                {
+                    xml.Load(sr);
+                }
 
                 XmlNode node = xml.SelectSingleNode("versions/software[@id='11']");
                 if (node != null)
@@ -1127,8 +1127,10 @@ namespace FlashUart
         {
             if (!String.IsNullOrEmpty(downloadPath))
             {
-                frmUpdate2 updateForm = new frmUpdate2(downloadPath, downloadVersion);
-                updateForm.ShowDialog();
+                using (frmUpdate2 updateForm = new frmUpdate2(downloadPath, downloadVersion))
+                {
+                    updateForm.ShowDialog();
+                }
             }
         }
 
@@ -1137,6 +1139,7 @@ namespace FlashUart
         /// </summary>
         private void DisConnect()
         {
+            this.sbfData.Disconnect();
             btnConnect.Text = "Connect";
             SetFormMode(formControlsModeType.PortClosed);
         }

@@ -56,7 +56,7 @@ namespace FlashUart.Tests
             Private.Click(form, "cmdConnect_Click");
         }
 
-        /// <summary>Clicks Browse... and picks the file in the open dialog, as a user would.</summary>
+        /// <summary>Clicks Browse... and picks the file in the open dialog, or cancels it for null, as a user would.</summary>
         private static void Browse(frmMain2 form, string file)
         {
             var picker = new Timer { Interval = 200 };
@@ -67,8 +67,8 @@ namespace FlashUart.Tests
                 picker.Stop();
                 var controls = dialog.Controls.Cast<Control>().ToList();
                 for (int i = 0; i < controls.Count; i++) controls.AddRange(controls[i].Controls.Cast<Control>());
-                controls.OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
-                controls.OfType<Button>().First(button => button.Text.Contains("Open")).PerformClick();
+                if (file != null) controls.OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+                controls.OfType<Button>().First(button => button.Text.Contains(file != null ? "Open" : "Cancel")).PerformClick();
             };
             picker.Start();
             Private.Click(form, "btnBrowse_Click");
@@ -110,6 +110,10 @@ namespace FlashUart.Tests
                     Assert.Equal("Disconnect", Control<Button>(form, "btnConnect").Text);
                     Assert.Equal(4711, Control<NumericUpDown>(form, "numSerialNumber").Value);
                     Assert.Equal(3, Control<NumericUpDown>(form, "numHardwareVersion").Value);
+
+                    Private.Click(form, "cmdConnect_Click");
+                    Assert.Equal("Connect", Control<Button>(form, "btnConnect").Text);
+                    Assert.False(Private.Get<Sbf>(form, "sbfData").IsConnected);
                 });
             }
         }
@@ -119,6 +123,9 @@ namespace FlashUart.Tests
         {
             WithForm(form =>
             {
+                Browse(form, null);
+                Assert.False(Control<GroupBox>(form, "gbParameters").Enabled);
+
                 Browse(form, Srec.Write("firmware.srec", "IMU application", Srec.Record('1', "1000", "0102")));
 
                 Assert.Equal("/.../firmware.srec", Control<TextBox>(form, "txtFile").Text);
@@ -166,6 +173,8 @@ namespace FlashUart.Tests
                         Srec.Record('2', "010000", "00112233445566778899AABBCCDDEEFF"),
                         Srec.Record('2', "010010", "0123"),
                         Srec.Record('2', "020000", "A1A2A3A4")));
+                    // Above the identification block's 32 bits, so it is held at their maximum.
+                    Control<NumericUpDown>(form, "numSerialNumber").Text = "5000000000";
 
                     Private.Click(form, "btnFlash_Click");
                     var finished = Control<Label>(form, "lblFlashFinished");
@@ -173,8 +182,10 @@ namespace FlashUart.Tests
 
                     Assert.True(finished.Visible);
                     Assert.True(unit.Said(
-                        "SerialNr=12345 Manufacturer=1846 Function=255 DeviceClass=1 IndustryGroup=2 SelfConfigurableAddress=1 LastSa=62 EcuType=1 "));
+                        "SerialNr=4294967295 Manufacturer=1846 Function=255 DeviceClass=1 IndustryGroup=2 SelfConfigurableAddress=1 LastSa=62 EcuType=1 "));
                     Assert.Equal(new[] { "00010000 00112233445566778899AABBCCDDEEFF0123", "00020000 A1A2A3A4" }, File.ReadAllLines(unit.Log));
+                    Assert.True(unit.Said("bootloader: command 0x0051"));
+                    Assert.False(Private.Get<Sbf>(form, "sbfData").IsConnected);
                 });
             }
         }

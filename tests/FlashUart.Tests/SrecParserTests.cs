@@ -44,12 +44,13 @@ namespace FlashUart.Tests
         }
 
         [Fact]
-        public void S1S2AndS3RecordsCarryTwoThreeAndFourAddressBytes()
+        public void S1S2AndS3RecordsCarryTwoThreeAndFourAddressBytesAndS5NoData()
         {
             string file = Srec.Write("widths.srec", null,
                 Srec.Record('1', "1234", "01"),
                 Srec.Record('2', "123456", "02"),
-                Srec.Record('3', "12345678", "03"));
+                Srec.Record('3', "12345678", "03"),
+                Srec.Record('5', "0003", ""));
 
             Assert.Equal(new[]
             {
