@@ -1079,7 +1079,7 @@ namespace FlashUart
                 XmlDocument xml = new XmlDocument();
                 xml.XmlResolver = null;
                 using (var wc = new WebClient())
-                using (StreamReader sr = new StreamReader(wc.OpenRead("http://download.vendor.example/software_versions.xml")))
+                using (StreamReader sr = new StreamReader(wc.OpenRead("https://download.vendor.example/software_versions.xml")))
                 {
                     xml.Load(sr);
                 }
