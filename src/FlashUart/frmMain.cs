@@ -732,7 +732,7 @@ namespace FlashUart
         /// <param name="e">Event</param>
         private void frmMain_Load(object sender, EventArgs e)
         {
-            this.Text = String.Format("UART Flash Tool {0}.{1}{2}", Assembly.GetExecutingAssembly().GetName().Version.Major, Assembly.GetExecutingAssembly().GetName().Version.Minor, "");
+            this.Text = String.Format("UART Flash Tool {0}.{1}{2}", Assembly.GetExecutingAssembly().GetName().Version.Major, Assembly.GetExecutingAssembly().GetName().Version.Minor, Constants.BUILD);
             btnFlash.Enabled = false;
 
             // Get all serial ports and add them to the combobox
