@@ -958,78 +958,78 @@ namespace FlashUart
         /// </summary>
         private void btnGetParams_Click(object sender, EventArgs e)
         {
-            Sbf.InfoEcuBlock_t params1 = this.sbfData.GetParameters();
+            Sbf.InfoEcuBlock_t deviceParams = this.sbfData.GetParameters();
 
-            if (params1.DataValid)
+            if (deviceParams.DataValid)
             {
-                this.numSerialNumber.Value = params1.SerialNr;
-                this.numHardwareVersion.Value = params1.HwVersion;
+                this.numSerialNumber.Value = deviceParams.SerialNr;
+                this.numHardwareVersion.Value = deviceParams.HwVersion;
 
-                this.numLastSourceAddress.Value = params1.LastSa;
-                this.numEcuStartAddress.Value = params1.StartAddressEcu;
+                this.numLastSourceAddress.Value = deviceParams.LastSa;
+                this.numEcuStartAddress.Value = deviceParams.StartAddressEcu;
 
-                this.chbSelfConfigurableAddress.Checked = System.Convert.ToBoolean(params1.SelfConfigurableAddress);
+                this.chbSelfConfigurableAddress.Checked = System.Convert.ToBoolean(deviceParams.SelfConfigurableAddress);
 
-                if (System.Enum.IsDefined(typeof(DC), (byte)params1.DeviceClass))
+                if (System.Enum.IsDefined(typeof(DC), (byte)deviceParams.DeviceClass))
                 {
-                    this.cbDeviceClass.Text = System.Enum.GetName(typeof(DC), (byte)params1.DeviceClass);
+                    this.cbDeviceClass.Text = System.Enum.GetName(typeof(DC), (byte)deviceParams.DeviceClass);
                 }
                 else
                 {
-                    this.cbDeviceClass.Text = params1.DeviceClass.ToString();
+                    this.cbDeviceClass.Text = deviceParams.DeviceClass.ToString();
                 }
 
-                if (System.Enum.IsDefined(typeof(MC), params1.Manufacturer))
+                if (System.Enum.IsDefined(typeof(MC), deviceParams.Manufacturer))
                 {
-                    this.cbManufacturer.Text = System.Enum.GetName(typeof(MC), params1.Manufacturer);
+                    this.cbManufacturer.Text = System.Enum.GetName(typeof(MC), deviceParams.Manufacturer);
                 }
                 else
                 {
-                    this.cbManufacturer.Text = params1.Manufacturer.ToString();
+                    this.cbManufacturer.Text = deviceParams.Manufacturer.ToString();
                 }
 
-                if (System.Enum.IsDefined(typeof(ECU_TYPE), (byte)params1.EcuType))
+                if (System.Enum.IsDefined(typeof(ECU_TYPE), (byte)deviceParams.EcuType))
                 {
-                    this.cbEcuType.Text = System.Enum.GetName(typeof(ECU_TYPE), (byte)params1.EcuType);
+                    this.cbEcuType.Text = System.Enum.GetName(typeof(ECU_TYPE), (byte)deviceParams.EcuType);
                 }
                 else
                 {
-                    this.cbEcuType.Text = params1.EcuType.ToString();
+                    this.cbEcuType.Text = deviceParams.EcuType.ToString();
                 }
 
 
-                if (System.Enum.IsDefined(typeof(IG), (byte)params1.IndustryGroup))
+                if (System.Enum.IsDefined(typeof(IG), (byte)deviceParams.IndustryGroup))
                 {
-                    this.cbIndustryGroup.Text = System.Enum.GetName(typeof(IG), (byte)params1.IndustryGroup);
+                    this.cbIndustryGroup.Text = System.Enum.GetName(typeof(IG), (byte)deviceParams.IndustryGroup);
                 }
                 else
                 {
-                    this.cbIndustryGroup.Text = params1.IndustryGroup.ToString();
+                    this.cbIndustryGroup.Text = deviceParams.IndustryGroup.ToString();
                 }
 
-                if (System.Enum.IsDefined(typeof(FN), (byte)params1.Function))
+                if (System.Enum.IsDefined(typeof(FN), (byte)deviceParams.Function))
                 {
-                    this.cbFunction.Text = System.Enum.GetName(typeof(FN), (byte)params1.Function);
+                    this.cbFunction.Text = System.Enum.GetName(typeof(FN), (byte)deviceParams.Function);
                 }
                 else
                 {
-                    this.cbFunction.Text = params1.Function.ToString();
+                    this.cbFunction.Text = deviceParams.Function.ToString();
                 }
 
 
-                updateBootLoaderVersion(Convert.ToUInt16(params1.BootloaderVersion));
+                updateBootLoaderVersion(Convert.ToUInt16(deviceParams.BootloaderVersion));
             }
         }
 
         private void GetDeviceSpecificParams()
         {
-            Sbf.InfoEcuBlock_t params1 = this.sbfData.GetParameters();
+            Sbf.InfoEcuBlock_t deviceParams = this.sbfData.GetParameters();
 
-            if (params1.DataValid)
+            if (deviceParams.DataValid)
             {
                 try
                 {
-                    this.numSerialNumber.Value = params1.SerialNr;
+                    this.numSerialNumber.Value = deviceParams.SerialNr;
                 }
                 catch (ArgumentOutOfRangeException)
                 {
@@ -1037,7 +1037,7 @@ namespace FlashUart
 
                 try
                 {
-                    this.numHardwareVersion.Value = params1.HwVersion;
+                    this.numHardwareVersion.Value = deviceParams.HwVersion;
                 }
                 catch (ArgumentOutOfRangeException)
                 {
