@@ -588,7 +588,7 @@ namespace FlashUart
             public Byte[] ToByteArray()
             {
                 // Header layout: sync at 0, CRC at 2, id at 4, length at 6.
-                Byte[] dataArray = new Byte[8];
+                Byte[] dataArray = new Byte[headerSize];
                 Byte[] tempArray = BitConverter.GetBytes(Sync);
                 Array.Copy(tempArray, 0, dataArray, 0, 2);
                 tempArray = BitConverter.GetBytes(Crc);
@@ -619,11 +619,11 @@ namespace FlashUart
             {
                 // The CRC is taken over bytes 4 to 11 of the frame: id, length, command and
                 // padding, 8 bytes.
-                Byte[] headerArray = new Byte[8];
-                Byte[] cmdByteArray = new Byte[12];
-                HeaderBlock_t header = new HeaderBlock_t() { Sync = syncData, Id = SBFid_e.Command, Length = 12 };
+                Byte[] crcArray = new Byte[8];
+                Byte[] cmdByteArray = new Byte[headerSize + commandSize];
+                HeaderBlock_t header = new HeaderBlock_t() { Sync = syncData, Id = SBFid_e.Command, Length = headerSize + commandSize };
 
-                Array.Copy(header.ToByteArray(), 0, cmdByteArray, 0, 8);
+                Array.Copy(header.ToByteArray(), 0, cmdByteArray, 0, headerSize);
                 Byte[] tempArray = BitConverter.GetBytes(Cmd);
                 Array.Copy(tempArray, 0, cmdByteArray, 8, 2);
 
@@ -632,11 +632,11 @@ namespace FlashUart
                 cmdByteArray[10] = Padding1;
                 cmdByteArray[11] = Padding2;
 
-                Array.Copy(cmdByteArray, 4, headerArray, 0, 8);
+                Array.Copy(cmdByteArray, crcOffset, crcArray, 0, 8);
                 // The CRC is computed with the CRC field still 0, then the header is written again
                 // with it.
-                header.Crc = crc.Compute16CCITT(headerArray, 8);
-                Array.Copy(header.ToByteArray(), 0, cmdByteArray, 0, 8);
+                header.Crc = crc.Compute16CCITT(crcArray, 8);
+                Array.Copy(header.ToByteArray(), 0, cmdByteArray, 0, headerSize);
                 return cmdByteArray;
             }
 
@@ -673,16 +673,16 @@ namespace FlashUart
                 // 60.
                 Byte[] CrcArray = new Byte[infoSize + 4];
                 // Full frame is 8 + 56 = 64 bytes.
-                Byte[] Response = new Byte[8 + infoSize];
+                Byte[] Response = new Byte[headerSize + infoSize];
 
                 HeaderBlock_t header = new HeaderBlock_t()
                 {
                     Sync = syncData,
                     Id = SBFid_e.SetInfoEcu,
-                    Length = (UInt16)(8 + infoSize)
+                    Length = headerSize + infoSize
                 };
       
-                Array.Copy(header.ToByteArray(), 0, Response, 0, 8);
+                Array.Copy(header.ToByteArray(), 0, Response, 0, headerSize);
                 tempArray = BitConverter.GetBytes(SerialNr);
                 Array.Copy(tempArray, 0, Response, 8, 4);
                 tempArray = BitConverter.GetBytes(Manufacturer);
@@ -712,9 +712,9 @@ namespace FlashUart
                 tempArray = BitConverter.GetBytes(BootloaderVersion);
                 Array.Copy(tempArray, 0, Response, 60, 4);
 
-                Array.Copy(Response, 4, CrcArray, 0, 60);
+                Array.Copy(Response, crcOffset, CrcArray, 0, infoSize + 4);
                 header.Crc = crc.Compute16CCITT(CrcArray, infoSize + 4);
-                Array.Copy(header.ToByteArray(), 0, Response, 0, 8);
+                Array.Copy(header.ToByteArray(), 0, Response, 0, headerSize);
                 return Response;
             }
 
@@ -746,22 +746,22 @@ namespace FlashUart
                 Byte[] tempArray;
                 // CRC input is 4 header bytes plus the 4-byte address = 8; the frame is 12 bytes.
                 Byte[] crcArray = new Byte[flashAddressSize + 4];
-                Byte[] response = new Byte[8 + flashAddressSize];
+                Byte[] response = new Byte[headerSize + flashAddressSize];
 
                 HeaderBlock_t header = new HeaderBlock_t()
                 {
                     Sync = syncData,
                     Id = SBFid_e.FlashAddress,
-                    Length = 12
+                    Length = headerSize + flashAddressSize
                 };
 
-                Array.Copy(header.ToByteArray(), 0, response, 0, 8);
+                Array.Copy(header.ToByteArray(), 0, response, 0, headerSize);
                 tempArray = BitConverter.GetBytes(Address);
-                Array.Copy(tempArray, 0, response, 8, 4);
+                Array.Copy(tempArray, 0, response, headerSize, flashAddressSize);
                 
-                Array.Copy(response, 4, crcArray, 0, 8);
+                Array.Copy(response, crcOffset, crcArray, 0, 4 + flashAddressSize);
                 header.Crc = crc.Compute16CCITT(crcArray, 4 + flashAddressSize);
-                Array.Copy(header.ToByteArray(), 0, response, 0, 8);
+                Array.Copy(header.ToByteArray(), 0, response, 0, headerSize);
                 return response;
             }
 
@@ -794,7 +794,7 @@ namespace FlashUart
                     Length = (UInt16)(12 + BlockSize)
                 };
 
-                Array.Copy(header.ToByteArray(), 0, response, 0, 8);
+                Array.Copy(header.ToByteArray(), 0, response, 0, headerSize);
                 tempArray = BitConverter.GetBytes(BlockSize);
                 Array.Copy(tempArray, 0, response, 8, 2);
                 // Data must hold at least BlockSize bytes, or the copy throws.
@@ -802,9 +802,9 @@ namespace FlashUart
                 response[10 + BlockSize] = Padding1;
                 response[10 + BlockSize + 1] = Padding2;
 
-                Array.Copy(response, 4, crcArray, 0, 8 + BlockSize);
-                header.Crc = crc.Compute16CCITT(crcArray, (UInt16)(8 + BlockSize));
-                Array.Copy(header.ToByteArray(), 0, response, 0, 8);
+                Array.Copy(response, crcOffset, crcArray, 0, 8 + BlockSize);
+                header.Crc = crc.Compute16CCITT(crcArray, 8 + BlockSize);
+                Array.Copy(header.ToByteArray(), 0, response, 0, headerSize);
                 return response;
             }
 
@@ -841,7 +841,7 @@ namespace FlashUart
                     Length = 16
                 };
 
-                Array.Copy(header.ToByteArray(), 0, response, 0, 8);
+                Array.Copy(header.ToByteArray(), 0, response, 0, headerSize);
                 tempArray = BitConverter.GetBytes(Address);
                 Array.Copy(tempArray, 0, response, 8, 4);
                 tempArray = BitConverter.GetBytes((UInt16)ErrorCode);
@@ -851,9 +851,9 @@ namespace FlashUart
                 response[14] = Padding1;
                 response[15] = Padding2;
 
-                Array.Copy(response, 4, crcArray, 0, 12);
+                Array.Copy(response, crcOffset, crcArray, 0, 12);
                 header.Crc = crc.Compute16CCITT(crcArray, 12);
-                Array.Copy(header.ToByteArray(), 0, response, 0, 8);
+                Array.Copy(header.ToByteArray(), 0, response, 0, headerSize);
                 return response;
             }
 
