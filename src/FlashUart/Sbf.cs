@@ -70,7 +70,7 @@ namespace FlashUart
             serialPort.ErrorReceived += SerialPort_ErrorReceived;
             serialPort.ReadTimeout = 1000;
 
-            serialPortTimer = new Timer(10) { };
+            serialPortTimer = new Timer(10);
             serialPortTimer.Elapsed += SerialPortTimer_Elapsed;
 
             sendAddress = 0x00;
@@ -153,7 +153,7 @@ namespace FlashUart
             }
             catch (Exception ex)
             {
-                throw new Exception((ex.Message));
+                throw new Exception(ex.Message);
             }
             finally
             {

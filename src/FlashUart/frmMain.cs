@@ -11,7 +11,6 @@ namespace FlashUart
     using System.Xml;
 
     using Mivatix.Ibs;
-    using System.ComponentModel.Design;
 
     public class frmMain2 : Form
     {
@@ -19,7 +18,7 @@ namespace FlashUart
         private const byte DEFAULT_SA_STU = 0x13;
         private const byte DEFAULT_SA_SCU = 0x84;
 
-        #region MyRegion
+        #region Controls
 
         private GroupBox gbFlashFile;
         private Label lblFileSize;
@@ -1389,7 +1388,7 @@ namespace FlashUart
             // it returns true.
             if (this.InvokeRequired)
             {
-                this.Invoke(new Sbf.OnFlashStatusFileSizeEvent(this.FlashProgressHandler), ProgressSize);
+                this.Invoke(new Sbf.OnFlashStatusProgressEvent(this.FlashProgressHandler), ProgressSize);
                 return;
             }
 
